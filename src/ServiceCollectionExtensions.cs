@@ -5,6 +5,7 @@ using HealthChecks.System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using Microsoft.Extensions.Options;
 
 namespace Substantive.AspNetCore.HealthChecks;
 
@@ -25,6 +26,7 @@ public static class ServiceCollectionExtensions
 			.AddOptions<HealthChecksHostOptions>()
 			.Configure(healthChecksHostOptions.ToAction())
 			.ValidateOnStart();
+		services.TryAddEnumerable(ServiceDescriptor.Singleton<IValidateOptions<HealthChecksHostOptions>, HealthChecksHostOptionsValidator>());
 		services.AddLogging()
 			.AddResourceMonitoring();
 		services.AddHealthChecks()
