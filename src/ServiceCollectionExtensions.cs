@@ -86,9 +86,7 @@ public static class ServiceCollectionExtensions
 					$"dbcontext:{dbContextType.Name}",
 					null, // failureStatus
 					new[] { "readiness", "db" }, // tags
-					null, // customTestQuery
-					TimeSpan.FromSeconds(3), // timeout
-					null // serviceKey
+					null // customTestQuery
 				]);
 			}
 		}
