@@ -48,7 +48,7 @@ public static class ServiceCollectionExtensions
 		{
 			// Adds one check per drive present on the machine running registration, each named
 			// after its drive so the names stay distinct.
-			foreach (var drive in DriveInfo.GetDrives())
+			foreach (var drive in DriveInfo.GetDrives().DistinctBy(drive => drive.Name))
 				services
 					.AddHealthChecks()
 					.AddDiskStorageHealthCheck(option => option.AddDrive(drive.Name,
