@@ -1,6 +1,8 @@
+using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using System.Text.Unicode;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
@@ -43,7 +45,12 @@ public static class HealthReportResponseWriter
 			PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
 			Encoder = JavaScriptEncoder.Create(UnicodeRanges.All),
 			DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-			TypeInfoResolver = AspNetCoreHealthCheckJsonContext.Default
+			// An exception's TargetSite (a MethodBase) cannot be serialized, so it is left out.
+			TypeInfoResolver = AspNetCoreHealthCheckJsonContext.Default.WithAddedModifier(typeInfo =>
+			{
+				foreach (var property in typeInfo.Properties.Where(property => typeof(MethodBase).IsAssignableFrom(property.PropertyType)))
+					property.ShouldSerialize = static (_, _) => false;
+			})
 		};
 		// Writes statuses as names such as "Healthy" rather than numbers.
 		options.Converters.Add(new JsonStringEnumConverter());
