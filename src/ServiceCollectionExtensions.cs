@@ -46,7 +46,7 @@ public static class ServiceCollectionExtensions
 			);
 		if (healthChecksHostOptions?.EnableDriveHealthCheck ?? false)
 		{
-			// Adds one check per drive present on the machine running registration, each named
+			// Adds one check per drive name present on the machine running registration, each named
 			// after its drive so the names stay distinct.
 			foreach (var drive in DriveInfo.GetDrives().DistinctBy(drive => drive.Name))
 				services
