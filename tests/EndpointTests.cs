@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,7 +15,7 @@ public class EndpointTests
 		await using var app = await TestApp.StartAsync();
 
 		var response = await app.GetTestClient().GetAsync("/health/livez");
-		var entries = await app.GetEntriesAsync("/health/livez");
+		var entries = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("entries");
 
 		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 		Assert.Equal("application/json; charset=utf-8", response.Content.Headers.ContentType?.ToString());
