@@ -47,8 +47,9 @@ public static class ServiceCollectionExtensions
 		if (healthChecksHostOptions?.EnableDriveHealthCheck ?? false)
 		{
 			// Adds one check per drive name present on the machine running registration, each named
-			// after its drive so the names stay distinct.
-			foreach (var drive in DriveInfo.GetDrives().DistinctBy(drive => drive.Name))
+			// after its drive so the names stay distinct. Drives that are not ready or have no size,
+			// such as pseudo file systems, get none, as they can never have free space.
+			foreach (var drive in DriveInfo.GetDrives().Where(drive => drive.IsReady && drive.TotalSize > 0).DistinctBy(drive => drive.Name))
 				services
 					.AddHealthChecks()
 					.AddDiskStorageHealthCheck(option => option.AddDrive(drive.Name,

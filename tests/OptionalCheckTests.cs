@@ -52,8 +52,9 @@ public class OptionalCheckTests
 		var entries = await healthy.GetEntriesAsync();
 		var fullRoot = (await full.GetEntriesAsync()).GetProperty("disk /");
 
-		Assert.Equal(DriveInfo.GetDrives().Select(drive => $"disk {drive.Name}").Distinct().Order(),
+		Assert.Equal(DriveInfo.GetDrives().Where(drive => drive.IsReady && drive.TotalSize > 0).Select(drive => $"disk {drive.Name}").Distinct().Order(),
 			entries.EnumerateObject().Select(entry => entry.Name).Where(name => name.StartsWith("disk ")).Order());
+		Assert.False(entries.TryGetProperty("disk /proc", out _));
 		Assert.Equal("Healthy", Status(entries, "disk /"));
 		Assert.Contains("storage", entries.GetProperty("disk /").GetProperty("tags").EnumerateArray().Select(tag => tag.GetString()));
 		Assert.Equal("Unhealthy", fullRoot.GetProperty("status").GetString());
