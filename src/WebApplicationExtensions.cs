@@ -16,14 +16,14 @@ public static class WebApplicationExtensions
 			ResponseWriter = HealthReportResponseWriter.WriteDetailResponse,
 			Predicate = (check) => check.Tags.Contains("readiness", new StringComparerOrdinalIgnoreCase())
 				|| check.Tags.Contains("ready", new StringComparerOrdinalIgnoreCase()),
-			AllowCachingResponses = true
+			AllowCachingResponses = false
 		});
 		app.MapHealthChecks("health/livez", new HealthCheckOptions
 		{
 			ResponseWriter = HealthReportResponseWriter.WriteDetailResponse,
 			Predicate = (check) => check.Tags.Contains("liveness", new StringComparerOrdinalIgnoreCase())
 				|| check.Tags.Contains("live", new StringComparerOrdinalIgnoreCase()),
-			AllowCachingResponses = true
+			AllowCachingResponses = false
 		});
 		return app;
 	}
