@@ -109,9 +109,11 @@ public static class ServiceCollectionExtensions
 		{
 			if (descriptor.ImplementationFactory != null)
 			{
-				// Runs the factory once here, at registration time.
+				// Runs the factory once here, at registration time, and disposes what it made, as the
+				// provider does not track it.
 				var service = descriptor.ImplementationFactory(serviceProvider);
 				ret.Add(service.GetType());
+				(service as IDisposable)?.Dispose();
 			}
 			else if (descriptor.ImplementationType != null)
 			{
