@@ -14,33 +14,17 @@ public static class WebApplicationExtensions
 		app.MapHealthChecks("health/readyz", new HealthCheckOptions
 		{
 			ResponseWriter = HealthReportResponseWriter.WriteDetailResponse,
-			Predicate = (check) => check.Tags.Contains("readiness", new StringComparerOrdinalIgnoreCase())
-				|| check.Tags.Contains("ready", new StringComparerOrdinalIgnoreCase()),
+			Predicate = (check) => check.Tags.Contains("readiness", StringComparer.OrdinalIgnoreCase)
+				|| check.Tags.Contains("ready", StringComparer.OrdinalIgnoreCase),
 			AllowCachingResponses = false
 		});
 		app.MapHealthChecks("health/livez", new HealthCheckOptions
 		{
 			ResponseWriter = HealthReportResponseWriter.WriteDetailResponse,
-			Predicate = (check) => check.Tags.Contains("liveness", new StringComparerOrdinalIgnoreCase())
-				|| check.Tags.Contains("live", new StringComparerOrdinalIgnoreCase()),
+			Predicate = (check) => check.Tags.Contains("liveness", StringComparer.OrdinalIgnoreCase)
+				|| check.Tags.Contains("live", StringComparer.OrdinalIgnoreCase),
 			AllowCachingResponses = false
 		});
 		return app;
-	}
-
-	/// <summary>
-	/// GetHashCode ignores case too, to stay consistent with Equals.
-	/// </summary>
-	private sealed class StringComparerOrdinalIgnoreCase: IEqualityComparer<string>
-	{
-		public bool Equals(string? x, string? y)
-		{
-			return x?.Equals(y, StringComparison.OrdinalIgnoreCase) ?? false;
-		}
-
-		public int GetHashCode(string obj)
-		{
-			return obj.GetHashCode(StringComparison.OrdinalIgnoreCase);
-		}
 	}
 }
