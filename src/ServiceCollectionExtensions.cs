@@ -44,7 +44,7 @@ public static class ServiceCollectionExtensions
 				tags: ["readiness", "memory"],
 				timeout: TimeSpan.FromSeconds(3)
 			);
-		if (healthChecksHostOptions?.EnableDriveHealthCheck ?? false)
+		if (healthChecksHostOptions.EnableDriveHealthCheck)
 		{
 			// Adds one check per drive name present on the machine running registration, each named
 			// after its drive so the names stay distinct. Drives that are not ready or have no size,
@@ -58,12 +58,11 @@ public static class ServiceCollectionExtensions
 						, tags: ["readiness", "storage"]
 						, timeout: TimeSpan.FromSeconds(3));
 		}
-		if (healthChecksHostOptions?.EnableDbContextHealthCheck ?? false)
+		if (healthChecksHostOptions.EnableDbContextHealthCheck)
 		{
 			// Only DbContexts registered before this call are found, so call this after
 			// AddDbContext.
-			var allEntityFrameworkDbContextTypes = GetAllDbContextTypes(services);
-			foreach (var dbContextType in allEntityFrameworkDbContextTypes ?? Array.Empty<Type>())
+			foreach (var dbContextType in GetAllDbContextTypes(services))
 			{
 				var healthChecksBuilder = services
 					.AddHealthChecks();
